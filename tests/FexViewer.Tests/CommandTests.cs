@@ -49,6 +49,8 @@ public sealed class CommandTests(ImageFixture image)
         Assert.Equal(6, entries.Count);
         var deleted = Assert.Single(entries, e => e.GetProperty("isDeleted").GetBoolean());
         Assert.Matches("^/Docs/.one.txt$", deleted.GetProperty("fullPath").GetString());
+        var a = Assert.Single(entries, e => e.GetProperty("fullPath").GetString() == "/Docs/a.txt");
+        Assert.Equal("2024-05-06T07:08:10.0000000Z", a.GetProperty("modifiedDateUtc").GetString());
         var mbr = Assert.Single(entries, e => e.GetProperty("fullPath").GetString() == "/$MBR");
         Assert.Equal(JsonValueKind.Null, mbr.GetProperty("modifiedDateUtc").ValueKind);
     }
@@ -103,7 +105,7 @@ public sealed class CommandTests(ImageFixture image)
     {
         string folder = Directory.CreateDirectory(image.NewFolder()).FullName;
         string manifest = Path.Combine(folder, "case.json");
-        File.WriteAllText(manifest, $$"""{"images": ["{{Path.GetRelativePath(folder, image.ImagePath)}}"], "passwords": ["secret"]}""");
+        File.WriteAllText(manifest, $$"""{"images": ["{{Path.GetRelativePath(folder, image.ImagePath)}}", "disk.img"], "passwords": ["secret"]}""");
         string passwordsFile = Path.Combine(folder, "passwords.json");
         File.WriteAllText(passwordsFile, """{"passwords": ["other"]}""");
 
