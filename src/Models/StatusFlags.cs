@@ -77,8 +77,8 @@ public static class StatusFlags
     ];
 
     /// <summary>
-    /// Returns an empty list for status 0. Example: 0x23 (Allocated|Folder... no: 0x01|0x02|0x20)
-    /// decodes to Allocated, Deleted, File.
+    /// Returns an empty list for status 0. Example: 0x23 (0x01|0x02|0x20) decodes to
+    /// Allocated, Deleted, File.
     /// </summary>
     public static IReadOnlyList<string> Decode(ulong status)
     {
