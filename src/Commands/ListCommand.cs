@@ -30,8 +30,7 @@ internal static class ListCommand
 
             // JSON is always streamed to avoid loading the whole list into a
             // string in memory (a 1.7 M-row image would explode).
-            string formatLower = args.Format.ToLowerInvariant();
-            switch (formatLower)
+            switch (args.Format.ToLowerInvariant())
             {
                 case "json":
                     WriteJsonStreaming(args.OutPath, records, paths, count);
@@ -85,7 +84,7 @@ internal static class ListCommand
         // Avoids materialising the full JSON string in memory.
         using var stream = string.IsNullOrWhiteSpace(outPath)
             ? Console.OpenStandardOutput()
-            : (Stream)new FileStream(outPath, FileMode.Create, FileAccess.Write);
+            : new FileStream(outPath, FileMode.Create, FileAccess.Write);
         using var w = new System.Text.Json.Utf8JsonWriter(stream, new System.Text.Json.JsonWriterOptions { Indented = true });
         w.WriteStartArray();
         for (int i = 0; i < count; i++)
