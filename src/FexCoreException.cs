@@ -4,17 +4,17 @@ namespace FexViewer;
 
 public sealed class FexCoreException : Exception {
   /// <summary>
-  /// Every constructor without an errorCode parameter sets -1, so -1 also covers failures reported
-  /// without a code.
+  /// Every constructor without an errorCode parameter sets RESULT_ERROR (-1), so it also covers
+  /// failures reported without a code.
   /// </summary>
   public int ErrorCode { get; }
 
   public FexCoreException() {
-    ErrorCode = -1;
+    ErrorCode = NativeMethods.RESULT_ERROR;
   }
 
   public FexCoreException(string message) : base(message) {
-    ErrorCode = -1;
+    ErrorCode = NativeMethods.RESULT_ERROR;
   }
 
   public FexCoreException(string message, int errorCode) : base(message) {
@@ -22,7 +22,7 @@ public sealed class FexCoreException : Exception {
   }
 
   public FexCoreException(string message, Exception innerException) : base(message, innerException) {
-    ErrorCode = -1;
+    ErrorCode = NativeMethods.RESULT_ERROR;
   }
 
   public FexCoreException(string message, int errorCode, Exception innerException) : base(message, innerException) {
